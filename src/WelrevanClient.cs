@@ -85,7 +85,7 @@ public sealed class WelrevanClient : IDisposable
         var sammler = new StringBuilder();
         while (!ab.IsCancellationRequested && sock.State == WebSocketState.Open)
         {
-            var got = await sock.ReceiveAsync(puffer, ab).ConfigureAwait(false);
+            var got = await sock.ReceiveAsync(new ArraySegment<byte>(puffer), ab).ConfigureAwait(false);
             if (got.MessageType == WebSocketMessageType.Close) break;
             // Fragments are joined as text, so a multibyte character split across frames can
             // decode wrongly.
@@ -143,7 +143,7 @@ public sealed class WelrevanClient : IDisposable
     private static Task Sende(WebSocket sock, JsonObject n)
     {
         var roh = Encoding.UTF8.GetBytes(n.ToJsonString());
-        return sock.SendAsync(roh, WebSocketMessageType.Text, true, CancellationToken.None);
+        return sock.SendAsync(new ArraySegment<byte>(roh), WebSocketMessageType.Text, true, CancellationToken.None);
     }
 
     private void Stoppe()
