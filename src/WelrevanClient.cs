@@ -43,7 +43,8 @@ public sealed class WelrevanClient : IDisposable
             _abstand = ErsterAbstand;
             // The token is captured here; Stoppe later clears _abbruch, but the running loop keeps
             // its own token.
-            _schleife = Task.Run(() => Schleife(_abbruch.Token));
+            var token = _abbruch.Token;
+            _schleife = Task.Run(() => Schleife(token));
         }
     }
 

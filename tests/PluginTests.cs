@@ -195,4 +195,25 @@ public sealed class PluginTests : IDisposable
         Assert.False(horcher.Pending());
         horcher.Stop();
     }
+
+    [Fact]
+    public void Neue_Adresse_gleich_nach_der_alten_oeffnet_nur_eine_Leitung()
+    {
+        // A loop that starts late must keep its own token, not take the one of the link after it.
+        var horcher = new TcpListener(IPAddress.Loopback, 0);
+        horcher.Start();
+        for (var i = 0; i < 5; i++)
+        {
+            Leitung.Verbinde(Adresse, "geheim");
+            Leitung.Verbinde($"ws://127.0.0.1:{((IPEndPoint)horcher.LocalEndpoint).Port}", "geheim");
+            Assert.True(Warte(horcher.Pending));
+            Thread.Sleep(200);
+            var offen = new List<Socket>();
+            while (horcher.Pending()) offen.Add(horcher.AcceptSocket());
+            Leitung.Dispose();
+            offen.ForEach(s => s.Close());
+            Assert.Single(offen);
+        }
+        horcher.Stop();
+    }
 }
