@@ -21,6 +21,8 @@ public sealed class StudioServer : IDisposable
     {
         _schluessel = schluessel; _kanal = kanal;
         _server = new WebSocketServer(IPAddress.Loopback, port);
+        // The plugin drops its socket without a closing handshake; the library would log each as fatal.
+        _server.Log.Output = (_, _) => { };
         _server.AddWebSocketService<Verbindung>("/", v => v.Studio = this);
         _server.Start();
     }
