@@ -55,6 +55,14 @@ public sealed class PluginTests : IDisposable
 
     private static Button Knopf(Control c, string text) => c.Controls.OfType<Button>().Single(b => b.Text == text);
 
+    private static EinstellungenFenster Geoeffnet(WelrevanStudioPlugin plugin, out TextBox[] felder)
+    {
+        var fenster = new EinstellungenFenster(plugin);
+        fenster.Show();
+        felder = fenster.Controls.OfType<TextBox>().ToArray();
+        return fenster;
+    }
+
     private WelrevanStudioPlugin Eingerichtet(string schluessel = "geheim")
     {
         var plugin = new WelrevanStudioPlugin();
@@ -68,9 +76,7 @@ public sealed class PluginTests : IDisposable
     public void Einstellungen_speichern_getrimmt()
     {
         var plugin = new WelrevanStudioPlugin();
-        var fenster = new EinstellungenFenster(plugin);
-        fenster.Show();
-        var felder = fenster.Controls.OfType<TextBox>().ToArray();
+        var fenster = Geoeffnet(plugin, out var felder);
         Assert.Equal(["ws://", ""], felder.Select(t => t.Text));
 
         felder[0].Text = "  ws://studio:4455 ";
@@ -85,9 +91,7 @@ public sealed class PluginTests : IDisposable
     public void Einstellungen_pruefen_verbindet_und_zweimal_speichern_haelt_die_Leitung()
     {
         var plugin = new WelrevanStudioPlugin();
-        var fenster = new EinstellungenFenster(plugin);
-        fenster.Show();
-        var felder = fenster.Controls.OfType<TextBox>().ToArray();
+        var fenster = Geoeffnet(plugin, out var felder);
         felder[0].Text = Adresse;
         felder[1].Text = "geheim";
         Knopf(fenster, "Verbindung prüfen").PerformClick();
@@ -97,9 +101,7 @@ public sealed class PluginTests : IDisposable
         // Every new login brings a new state object, so the same one means the link stayed up.
         var stand = Leitung.Stand;
         Knopf(fenster, "Speichern").PerformClick();
-        var zweites = new EinstellungenFenster(plugin);
-        zweites.Show();
-        Knopf(zweites, "Speichern").PerformClick();
+        Knopf(Geoeffnet(plugin, out _), "Speichern").PerformClick();
         Thread.Sleep(500);
         Assert.True(Leitung.Verbunden);
         Assert.Same(stand, Leitung.Stand);
