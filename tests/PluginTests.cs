@@ -36,11 +36,20 @@ public sealed class PluginTests : IDisposable
 
     public void Dispose() { Leitung.Dispose(); _studio.Dispose(); }
 
-    private static int FreierPort()
+    /// <summary>A started listener on a free loopback port.</summary>
+    private static TcpListener Horcher()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
-        try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
+        return l;
+    }
+
+    private static int Port(TcpListener l) => ((IPEndPoint)l.LocalEndpoint).Port;
+
+    private static int FreierPort()
+    {
+        var l = Horcher();
+        try { return Port(l); } finally { l.Stop(); }
     }
 
     /// <summary>Polls, pumping the UI messages, until the condition holds or 10 s have passed.</summary>
@@ -155,7 +164,7 @@ public sealed class PluginTests : IDisposable
         aktion.Trigger("test", new SuchByte.MacroDeck.ActionButton.ActionButton());
         Assert.True(Warte(() => "Kamera".Equals(Variable("welrevan_szene"))));
 
-        // An empty or broken configuration neither sends nor throws.
+        // An empty or broken configuration is ignored without an exception.
         foreach (var kaputt in new[] { "", "{kaputt", "[1]", """{"id":""}""" })
         {
             aktion.Configuration = kaputt;
@@ -187,10 +196,9 @@ public sealed class PluginTests : IDisposable
         Assert.False(Warte(() => Leitung.Verbunden, 1.5));
 
         // An empty key opens no connection at all.
-        var horcher = new TcpListener(IPAddress.Loopback, 0);
-        horcher.Start();
+        var horcher = Horcher();
         var plugin = new WelrevanStudioPlugin();
-        PluginConfiguration.SetValue(plugin, "adresse", $"ws://127.0.0.1:{((IPEndPoint)horcher.LocalEndpoint).Port}");
+        PluginConfiguration.SetValue(plugin, "adresse", $"ws://127.0.0.1:{Port(horcher)}");
         PluginConfiguration.SetValue(plugin, "schluessel", "  ");
         plugin.Enable();
         Thread.Sleep(1000);
@@ -202,12 +210,11 @@ public sealed class PluginTests : IDisposable
     public void Neue_Adresse_gleich_nach_der_alten_oeffnet_nur_eine_Leitung()
     {
         // A loop that starts late must keep its own token, not take the one of the link after it.
-        var horcher = new TcpListener(IPAddress.Loopback, 0);
-        horcher.Start();
+        var horcher = Horcher();
         for (var i = 0; i < 5; i++)
         {
             Leitung.Verbinde(Adresse, "geheim");
-            Leitung.Verbinde($"ws://127.0.0.1:{((IPEndPoint)horcher.LocalEndpoint).Port}", "geheim");
+            Leitung.Verbinde($"ws://127.0.0.1:{Port(horcher)}", "geheim");
             Assert.True(Warte(horcher.Pending));
             Thread.Sleep(200);
             var offen = new List<Socket>();

@@ -49,7 +49,7 @@ public sealed class StudioServer : IDisposable
 
     private static string Fehler(string grund) => new JsonObject { ["typ"] = "fehler", ["grund"] = grund }.ToJsonString();
 
-    /// <summary>Eine Verbindung der Fernsteuerung; ohne Anmeldung wird nur "anmelden" beantwortet.</summary>
+    /// <summary>Eine Verbindung der Fernsteuerung; vor der Anmeldung bekommt alles außer "anmelden" einen "fehler".</summary>
     private sealed class Verbindung : WebSocketBehavior
     {
         public StudioServer Studio = null!;
