@@ -145,6 +145,10 @@ public sealed class PluginTests : IDisposable
         Assert.Equal(["Szene  —  Kamera", "Szene  —  Pause", "Szene  —  Start"], eintraege.GetRange(5, 3));
 
         Liste(dialog).SelectedIndex = eintraege.IndexOf("Szene  —  Pause");
+        // A state update from Studio while the choice is not yet saved keeps it.
+        Leitung.Tun("stream");
+        Assert.True(Warte(() => (bool?)Leitung.Stand["sendet"] == true));
+        Assert.False(Warte(() => !"Szene  —  Pause".Equals(Liste(dialog).SelectedItem), 1));
         Knopf(dialog, "OK").PerformClick();
         Assert.Equal(DialogResult.OK, dialog.DialogResult);
         Assert.Equal("szene:Pause", (string?)JsonNode.Parse(aktion.Configuration)!["id"]);
