@@ -25,6 +25,7 @@ public sealed class WelrevanClient : IDisposable
     private CancellationTokenSource? _abbruch;
     private Task? _schleife;
     private readonly object _schloss = new();
+    private readonly SemaphoreSlim _senden = new(1, 1);
 
     public void Verbinde(string adresse, string schluessel)
     {
@@ -141,10 +142,13 @@ public sealed class WelrevanClient : IDisposable
         _ = Sende(sock, new JsonObject { ["typ"] = "tun", ["id"] = id });
     }
 
-    private static Task Sende(WebSocket sock, JsonObject n)
+    private async Task Sende(WebSocket sock, JsonObject n)
     {
         var roh = Encoding.UTF8.GetBytes(n.ToJsonString());
-        return sock.SendAsync(new ArraySegment<byte>(roh), WebSocketMessageType.Text, true, CancellationToken.None);
+        // A WebSocket takes one send at a time, so presses and the loop's requests wait in turn.
+        await _senden.WaitAsync().ConfigureAwait(false);
+        try { await sock.SendAsync(new ArraySegment<byte>(roh), WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false); }
+        finally { _senden.Release(); }
     }
 
     private void Stoppe()
