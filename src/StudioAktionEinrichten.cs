@@ -39,12 +39,11 @@ public class StudioAktionEinrichten : ActionConfigControl
         if (InvokeRequired) { BeginInvoke(new Action(Fuelle)); return; }
         if (IsDisposed) return;
 
-        var c = WelrevanStudioPlugin.Leitung;
         // The choice open in the list, read before _aktionen is replaced; a refresh keeps it
         // rather than the saved one.
         var offen = _liste.SelectedIndex >= 0 && _liste.SelectedIndex < _aktionen.Count ? _aktionen[_liste.SelectedIndex].Id : null;
         // Sorting by group, then name, fixes the order, so the list index maps onto _aktionen.
-        _aktionen = c.Aktionen.OrderBy(a => a.Gruppe).ThenBy(a => a.Name).ToList();
+        _aktionen = WelrevanStudioPlugin.Leitung.Aktionen.OrderBy(a => a.Gruppe).ThenBy(a => a.Name).ToList();
         // Without an open choice, the saved one is selected again after a refresh.
         var bisher = offen ?? Gewaehlte();
 
